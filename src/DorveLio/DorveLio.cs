@@ -92,7 +92,7 @@ namespace DorveLio
         /// </summary>
         static void outputMaterial(Rhino.DocObjects.Material material)
         {
-            UnsafeNativeMethods.setMaterialName(System.Text.Encoding.UTF8.GetBytes(material.Name));
+            UnsafeNativeMethods.setMaterialName(System.Text.Encoding.UTF8.GetBytes(material.Name + "\0"));
             // Channels from 0 to 255 are scaled to 0..1. For example, R = 128 gives about 0.502.
             UnsafeNativeMethods.setDiffuse((float)material.DiffuseColor.R / 255.0f,
                                           (float)material.DiffuseColor.G / 255.0f,
@@ -119,7 +119,7 @@ namespace DorveLio
                         RhinoDoc.ActiveDoc.Bitmaps.Find(bitmapTexture.FileName, true, out filename);
                         if (filename != null && filename.Length > 0)
                         {
-                            UnsafeNativeMethods.setDiffuseTexture(System.Text.Encoding.UTF8.GetBytes(filename));
+                            UnsafeNativeMethods.setDiffuseTexture(System.Text.Encoding.UTF8.GetBytes(filename + "\0"));
                         }
 
                         // The scale is the inverse of the UVW transform's diagonal. For example, a
@@ -141,7 +141,7 @@ namespace DorveLio
                         RhinoDoc.ActiveDoc.Bitmaps.Find(bumpTexture.FileName, true, out filename);
                         if (filename!= null && filename.Length > 0)
                         {
-                            UnsafeNativeMethods.setBumpTexture(System.Text.Encoding.UTF8.GetBytes(filename));
+                            UnsafeNativeMethods.setBumpTexture(System.Text.Encoding.UTF8.GetBytes(filename + "\0"));
                         }
 
                         UnsafeNativeMethods.setBumpTextureScale(1.0f / (float)bumpTexture.UvwTransform[0, 0],
@@ -161,7 +161,7 @@ namespace DorveLio
                         RhinoDoc.ActiveDoc.Bitmaps.Find(transparencyTexture.FileName, true, out filename);
                         if (filename != null && filename.Length > 0)
                         {
-                            UnsafeNativeMethods.setOpacityTexture(System.Text.Encoding.UTF8.GetBytes(filename));
+                            UnsafeNativeMethods.setOpacityTexture(System.Text.Encoding.UTF8.GetBytes(filename + "\0"));
                         }
 
                         UnsafeNativeMethods.setOpacityTextureScale(1.0f / (float)transparencyTexture.UvwTransform[0, 0],
@@ -298,7 +298,7 @@ namespace DorveLio
                     name = layer.Name;
                 }
 
-                UnsafeNativeMethods.beginNURBSObject(System.Text.Encoding.UTF8.GetBytes(name));
+                UnsafeNativeMethods.beginNURBSObject(System.Text.Encoding.UTF8.GetBytes(name + "\0"));
                 outputNURBS(nurbsSurf);
                 foreach (Rhino.Geometry.BrepLoop loop in face.Loops)
                 {
@@ -380,7 +380,7 @@ namespace DorveLio
                     {
                         name = layer.Name;
                     }
-                    UnsafeNativeMethods.beginTriangleObject(System.Text.Encoding.UTF8.GetBytes(name));
+                    UnsafeNativeMethods.beginTriangleObject(System.Text.Encoding.UTF8.GetBytes(name + "\0"));
                     outputMesh(mesh);
                     outputMaterial(getMaterial(obj, layer));
                     UnsafeNativeMethods.endTriangleObject();
@@ -479,7 +479,7 @@ namespace DorveLio
                         BrepObject brepObj = obj as BrepObject;
                         if (brepObj != null)
                         {
-                            UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(name));
+                            UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(name + "\0"));
                             if (updated)
                             {
                                 // REMOVE_UNUSED_OBJECTS makes the native side drop parts that are
@@ -497,7 +497,7 @@ namespace DorveLio
                         ExtrusionObject extObj = obj as ExtrusionObject;
                         if (extObj != null)
                         {
-                            UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(name));
+                            UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(name + "\0"));
                             if (updated)
                             {
                                 UnsafeNativeMethods.setFlags((uint)(GroupFlags.luxGROUP_BODY | GroupFlags.luxGROUP_REMOVE_UNUSED_OBJECTS));
@@ -512,11 +512,11 @@ namespace DorveLio
                         MeshObject meshObj = obj as Rhino.DocObjects.MeshObject;
                         if (meshObj != null)
                         {
-                            UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(name));
+                            UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(name + "\0"));
                             if (updated)
                             {
                                 UnsafeNativeMethods.setFlags((uint)(GroupFlags.luxGROUP_BODY | GroupFlags.luxGROUP_REMOVE_UNUSED_OBJECTS));
-                                UnsafeNativeMethods.beginTriangleObject(System.Text.Encoding.UTF8.GetBytes(name));
+                                UnsafeNativeMethods.beginTriangleObject(System.Text.Encoding.UTF8.GetBytes(name + "\0"));
                                 outputMesh(meshObj.MeshGeometry);
                                 outputMaterial(objectMaterial);
                                 UnsafeNativeMethods.endTriangleObject();
@@ -577,7 +577,7 @@ namespace DorveLio
 
             if (layer.IsVisible == true)
             {
-                UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(layer.Name));
+                UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(layer.Name + "\0"));
                 // REMOVE_UNUSED_GROUPS removes child groups that are not begun during this send,
                 // which covers deleted or hidden objects and layers.
                 UnsafeNativeMethods.setFlags((uint)(GroupFlags.luxGROUP_REMOVE_UNUSED_GROUPS | GroupFlags.luxGROUP_NO_COLLAPSE));
@@ -617,7 +617,7 @@ namespace DorveLio
                 // half-width. For example, a 50 mm lens gives 2*atan(0.36), which is about 39.6°.
                 fov = (2 * Math.Atan(18 / viewport.Camera35mmLensLength)) / (2*3.1415927) * 360.0;
 
-                UnsafeNativeMethods.beginCamera(System.Text.Encoding.UTF8.GetBytes(viewport.Name));
+                UnsafeNativeMethods.beginCamera(System.Text.Encoding.UTF8.GetBytes(viewport.Name + "\0"));
                 UnsafeNativeMethods.setLocation(position.X, position.Y, position.Z);
                 UnsafeNativeMethods.setDirection(direction.X, direction.Y, direction.Z);
                 UnsafeNativeMethods.setUp(up.X, up.Y, up.Z);
@@ -639,7 +639,7 @@ namespace DorveLio
                 double fov = 0;
                 fov = (2 * Math.Atan(18 / viewport.Camera35mmLensLength)) / (2 * 3.1415927) * 360.0;
 
-                UnsafeNativeMethods.beginCamera(System.Text.Encoding.UTF8.GetBytes(viewInfo.Name));
+                UnsafeNativeMethods.beginCamera(System.Text.Encoding.UTF8.GetBytes(viewInfo.Name + "\0"));
                 UnsafeNativeMethods.setLocation(position.X, position.Y, position.Z);
                 UnsafeNativeMethods.setDirection(direction.X, direction.Y, direction.Z);
                 UnsafeNativeMethods.setUp(up.X, up.Y, up.Z);
@@ -670,7 +670,7 @@ namespace DorveLio
             outputViews(doc.Views);
             outputNamedViews(doc.NamedViews);
  
-            UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(filename));
+            UnsafeNativeMethods.beginGroup(System.Text.Encoding.UTF8.GetBytes(filename + "\0"));
             UnsafeNativeMethods.setFlags((uint)(GroupFlags.luxGROUP_REMOVE_UNUSED_GROUPS));
 
             List<Layer> rootLayers = new List<Layer>();
@@ -740,9 +740,9 @@ namespace DorveLio
                 }
             }
         }
-        UnsafeNativeMethods.setActiveCam(System.Text.Encoding.UTF8.GetBytes(activeCam));
+        UnsafeNativeMethods.setActiveCam(System.Text.Encoding.UTF8.GetBytes(activeCam + "\0"));
 
-        bool ok = UnsafeNativeMethods.connect(System.Text.Encoding.UTF8.GetBytes(filename));
+        bool ok = UnsafeNativeMethods.connect(System.Text.Encoding.UTF8.GetBytes(filename + "\0"));
         if (!ok)
         {
             Rhino.UI.Dialogs.ShowMessage("A connection error occurred. Please check your DorveLio 6 installation.", "DorveLio plugin");
@@ -814,7 +814,7 @@ namespace DorveLio
                 double meterScale = Rhino.RhinoMath.UnitScale(UnitSystem.Meters, doc.ModelUnitSystem);
                 UnsafeNativeMethods.setMeterScale((float)meterScale);
 
-                UnsafeNativeMethods.openFile(System.Text.Encoding.UTF8.GetBytes(fileName));
+                UnsafeNativeMethods.openFile(System.Text.Encoding.UTF8.GetBytes(fileName + "\0"));
 
                 DorveLioExport.outputDocument(RhinoDoc.ActiveDoc);
 
@@ -842,7 +842,7 @@ namespace DorveLio
 
         protected override Rhino.Commands.Result RunCommand(Rhino.RhinoDoc doc, Rhino.Commands.RunMode mode)
         {
-            System.Diagnostics.Process.Start("https://help.example/wiki/display/KP/Rhinoceros");
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://help.example/wiki/display/KP/Rhinoceros") { UseShellExecute = true });
             return Result.Success;
         }
     }

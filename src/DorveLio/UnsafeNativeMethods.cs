@@ -19,8 +19,8 @@ namespace DorveLio
 
         /// <summary>
         /// Text arguments go as raw byte arrays, and the native side receives only a pointer to the
-        /// first element. If it reads up to a terminator, callers must encode the text and append a
-        /// zero byte themselves.
+        /// first element and reads up to a terminator, so callers encode the text with a zero byte
+        /// appended.
         /// </summary>
         [DllImport("libdorvelio_rhino_plugin.dylib", CallingConvention = CallingConvention.Cdecl)]
         internal static extern Boolean connect(byte[] modelName);
@@ -51,7 +51,7 @@ namespace DorveLio
         internal static extern void endGroup();
         
         [DllImport("libdorvelio_rhino_plugin.dylib", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern void setFlags(Int32 flags);
+        internal static extern void setFlags(UInt32 flags);
 
         /// <summary>
         /// Mesh data for one object is sent between beginTriangleObject and endTriangleObject.
