@@ -26,7 +26,7 @@ namespace DorveLio.Tests
         }
 
         [Fact]
-        public void ObjectChangesThatCountAndABitmapAddedThatDoesNot()
+        public void ObjectChangesThatCount()
         {
             // Stored as LayerData.update stores it.
             DorveLioCommand.ObjectData stored = new DorveLioCommand.ObjectData(Sent(true, d => { }));
@@ -39,7 +39,7 @@ namespace DorveLio.Tests
             Assert.True(stored.isUpdated(Sent(true, d => d.material.Name = "Brass")));
             Assert.True(stored.isUpdated(Sent(true, d => d.material.Reflectivity = 1)));
             Assert.True(stored.isUpdated(Sent(false, d => { })));
-            Assert.False(new DorveLioCommand.ObjectData(Sent(false, d => { })).isUpdated(Sent(true, d => { })));
+            Assert.True(new DorveLioCommand.ObjectData(Sent(false, d => { })).isUpdated(Sent(true, d => { })));
         }
 
         [Fact]

@@ -36,10 +36,8 @@ namespace DorveLio
             Rhino.DocObjects.Material mat = null;
             bool set = false;
 
-            // The null check on the next test comes after IsDefaultMaterial has already been read,
-            // so a null here would throw before that check runs.
             Rhino.DocObjects.Material objMaterial = obj.GetMaterial(true);
-            bool isDefault = objMaterial.IsDefaultMaterial;
+            bool isDefault = objMaterial != null && objMaterial.IsDefaultMaterial;
 
             if (objMaterial != null && !objMaterial.IsDefaultMaterial)
             {
@@ -883,8 +881,8 @@ namespace DorveLioCommand
 
         /// <summary>
         /// Both materials must be non-null. getMaterial never returns null, and the copy
-        /// constructor keeps that true. A bitmap texture that is added where there was none is not
-        /// counted as a change.
+        /// constructor keeps that true. A bitmap texture that is added, removed or changed counts
+        /// as a change.
         /// </summary>
         public bool isUpdated(ObjectData newObjectData)
         {
@@ -918,6 +916,10 @@ namespace DorveLioCommand
                     {
                         updated = true;
                     }
+                }
+                else
+                {
+                    updated = true;
                 }
             }
             else if (material.GetBitmapTexture() != null)

@@ -31,8 +31,12 @@ namespace DorveLio
         [DllImport("libdorvelio_rhino_plugin.dylib", CallingConvention = CallingConvention.Cdecl)]
         internal static extern void disconnect();
 
+        /// <summary>
+        /// The error text comes back as a pointer to zero-terminated text, since an array cannot be
+        /// marshalled as a return value. Read it with Marshal.PtrToStringUTF8.
+        /// </summary>
         [DllImport("libdorvelio_rhino_plugin.dylib", CallingConvention = CallingConvention.Cdecl)]
-        internal static extern byte[] getLastError();
+        internal static extern IntPtr getLastError();
 
         [DllImport("libdorvelio_rhino_plugin.dylib", CallingConvention = CallingConvention.Cdecl)]
         internal static extern void openFile(byte[] fileName);
