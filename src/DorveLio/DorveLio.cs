@@ -37,7 +37,6 @@ namespace DorveLio
             bool set = false;
 
             Rhino.DocObjects.Material objMaterial = obj.GetMaterial(true);
-            bool isDefault = objMaterial != null && objMaterial.IsDefaultMaterial;
 
             if (objMaterial != null && !objMaterial.IsDefaultMaterial)
             {
@@ -98,9 +97,9 @@ namespace DorveLio
 
             // Specular is the specular colour scaled by reflectivity. With reflectivity 1 and
             // white this gives 1,1,1, and with reflectivity 0 it gives black.
-            UnsafeNativeMethods.setSpecular((float)((float)material.Reflectivity * material.SpecularColor.R) / 255.0f,
-                                           (float)((float)material.Reflectivity * material.SpecularColor.G) / 255.0f,
-                                           (float)((float)material.Reflectivity * material.SpecularColor.B) / 255.0f);
+            UnsafeNativeMethods.setSpecular((float)material.Reflectivity * material.SpecularColor.R / 255.0f,
+                                           (float)material.Reflectivity * material.SpecularColor.G / 255.0f,
+                                           (float)material.Reflectivity * material.SpecularColor.B / 255.0f);
 
 
             Rhino.DocObjects.Texture bitmapTexture = material.GetBitmapTexture();
@@ -229,7 +228,7 @@ namespace DorveLio
         /// </summary>
         static void outputNURBS(Rhino.Geometry.NurbsSurface nurbsSurf)
         {
-            bool isRational = nurbsSurf.MakeRational();
+            nurbsSurf.MakeRational();
             Rhino.Geometry.Interval interval1 = nurbsSurf.Domain(0);
             Rhino.Geometry.Interval interval2 = nurbsSurf.Domain(1);
             double uMinimum = interval1[0];
@@ -274,7 +273,7 @@ namespace DorveLio
                 {
                     Rhino.Geometry.ControlPoint cp = nurbsSurf.Points.GetControlPoint(j, i);
                     Rhino.Geometry.Point3d loc = cp.Location;
-                    UnsafeNativeMethods.addSurfaceControlPoint(loc.X, cp.Location.Y, cp.Location.Z, cp.Weight);
+                    UnsafeNativeMethods.addSurfaceControlPoint(loc.X, loc.Y, loc.Z, cp.Weight);
                 }
             }
         }
@@ -329,18 +328,18 @@ namespace DorveLio
                             tKnotsList.Add(nurbsCurve.Knots[i]);
                         }
                         tKnotsList.Add(nurbsCurve.Knots[nurbsCurve.Knots.Count - 1]);
-                        double[] tKnotsARray = tKnotsList.ToArray();
-                        UnsafeNativeMethods.addTrimKnots(tKnotsARray, tKnotsARray.Length);
+                        double[] tKnotsArray = tKnotsList.ToArray();
+                        UnsafeNativeMethods.addTrimKnots(tKnotsArray, tKnotsArray.Length);
 
                         Rhino.Geometry.Interval interval = nurbsCurve.Domain;
-                        UnsafeNativeMethods.addTrimDomain(interval.Min, nurbsCurve.Domain.Max);
+                        UnsafeNativeMethods.addTrimDomain(interval.Min, interval.Max);
 
                         foreach (Rhino.Geometry.ControlPoint cp in nurbsCurve.Points)
                         {
                             Rhino.Geometry.Point3d loc = cp.Location;
                             // Trim curves are in the face's parameter space, so only X and Y are
                             // sent, along with the weight.
-                            UnsafeNativeMethods.addTrimControlPoint(loc.X, cp.Location.Y, cp.Weight);
+                            UnsafeNativeMethods.addTrimControlPoint(loc.X, loc.Y, cp.Weight);
                         }
                     }
                 }
@@ -588,7 +587,7 @@ namespace DorveLio
                 Rhino.DocObjects.Layer[] layerChildren = layer.GetChildren();
                 if (layerChildren != null)
                 {
-                    foreach (Rhino.DocObjects.Layer ch in layer.GetChildren())
+                    foreach (Rhino.DocObjects.Layer ch in layerChildren)
                     {
                         outputLayer(ch, layerUpdated);
                     }
